@@ -40,8 +40,7 @@ namespace FTP.Sender.Tests
 
             var (console, rows) = Run(Settings(Server(home), "in"));
 
-            AssertReceived(Path.Combine(home, "in"));
-            Assert.Equal(new[] { "Sucess    |" + vA, "Sucess    |" + vB }, rows.Order());
+            AssertSent(Path.Combine(home, "in"), rows);
             Assert.Contains("Uploading file a.bin. Progress: 10240 bytes...\nUploading file a.bin. Progress: 20480 bytes...\n" +
                             "Uploading file a.bin. Progress: 25000 bytes...\nFile a.bin uploaded.", console);
         }
@@ -55,8 +54,7 @@ namespace FTP.Sender.Tests
 
             var (_, rows) = Run(Settings(Server(home), folder));
 
-            AssertReceived(home);
-            Assert.Equal(new[] { "Sucess    |" + vA, "Sucess    |" + vB }, rows.Order());
+            AssertSent(home, rows);
         }
 
         [Theory]
@@ -72,15 +70,8 @@ namespace FTP.Sender.Tests
 
             var (_, rows) = Run(Settings(Server(home, pem), null, ssl: true), trusted ? cert : null);
 
-            if (trusted)
-            {
-                AssertReceived(home);
-                Assert.Equal(new[] { "Sucess    |" + vA, "Sucess    |" + vB }, rows.Order());
-            }
-            else
-            {
-                AssertFailed(rows);
-            }
+            if (trusted) AssertSent(home, rows);
+            else AssertFailed(rows);
         }
 
         [Theory]
@@ -112,8 +103,10 @@ namespace FTP.Sender.Tests
                 $"Error on desserializing file {Path.Combine(work, "ftpfile.xml")}.\nCheck the file format.\n"));
         }
 
-        private void AssertReceived(string folder)
+        // The server holds both top-level files, byte for byte, and each has its Sucess row.
+        private void AssertSent(string folder, string[] rows)
         {
+            Assert.Equal(new[] { "Sucess    |" + vA, "Sucess    |" + vB }, rows.Order());
             Assert.Equal(new[] { "a.bin", "b.txt" }, Directory.GetFiles(folder).Select(Path.GetFileName).Order());
             foreach (var file in new[] { vA, vB })
                 Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(folder, Path.GetFileName(file))));
