@@ -5,8 +5,10 @@ from pyftpdlib.authorizers import DummyAuthorizer
 from pyftpdlib.handlers import FTPHandler, TLS_FTPHandler
 from pyftpdlib.servers import FTPServer
 
-handler = TLS_FTPHandler if len(sys.argv) > 2 else FTPHandler
-handler.certfile = sys.argv[2] if len(sys.argv) > 2 else None
+handler = FTPHandler
+if len(sys.argv) > 2:
+    handler = TLS_FTPHandler
+    handler.certfile = sys.argv[2]
 handler.authorizer = DummyAuthorizer()
 handler.authorizer.add_user("user", "password", sys.argv[1], perm="elradfmw")
 server = FTPServer(("127.0.0.1", 0), handler)
