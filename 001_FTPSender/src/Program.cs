@@ -39,9 +39,12 @@ namespace FTP.Sender
                     else
                         vSBResume.AppendLine(string.Format(vFormatString, "Failed".PadRight(10, ' '), cFilePathToUse));
             }
-            catch (Exception)
+            catch (Exception eException)
             {
+                vSBResume.AppendLine(String.Format("Error processing file {0}. Error: {1}", cFTPFilePath, eException.Message));
 
+                Console.WriteLine(eException.Message);
+                Environment.ExitCode = 1;
             }
 
             string vFileResume = Path.Combine(Directory.GetCurrentDirectory(), "ftpuploadinfo.txt");
@@ -49,7 +52,7 @@ namespace FTP.Sender
             if (File.Exists(vFileResume)) File.Delete(vFileResume);
 
             // This is written even when reading the settings or listing the folder throws. In that
-            // case the summary holds only the header.
+            // case the summary holds the header and the error, and the exit code is 1.
             using(StreamWriter sw = new StreamWriter(vFileResume))
             {                
                sw.Write(vSBResume.ToString());

@@ -89,17 +89,20 @@ namespace FTP.Sender.Tests
         }
 
         [Theory]
-        [InlineData(null)]
-        [InlineData("<FTPFile><LocalFolderName>")]
-        public void MissingOrMalformedSettings_LeaveHeaderOnlySummary(string xml)
+        [InlineData(null, false)]
+        [InlineData("<FTPFile><LocalFolderName>", true)]
+        [InlineData("<FTPFile><LocalFolderName>missing</LocalFolderName></FTPFile>", false)]
+        public void MissingOrMalformedSettingsOrFolder_ReportErrorAndExit1(string xml, bool malformed)
         {
             string work = Folder("work");
             File.WriteAllText(Path.Combine(work, "ftpuploadinfo.txt"), "older summary");
 
-            string console = RunIn(work, xml, null);
+            string console = RunIn(work, xml, null, 1);
 
-            Assert.Equal(Header, File.ReadAllLines(Path.Combine(work, "ftpuploadinfo.txt")));
-            Assert.Equal(xml != null, console.Contains(
+            string[] summary = File.ReadAllLines(Path.Combine(work, "ftpuploadinfo.txt"));
+            Assert.Equal(Header, summary.Take(4));
+            Assert.StartsWith($"Error processing file {Path.Combine(work, "ftpfile.xml")}. Error: ", Assert.Single(summary.Skip(4)));
+            Assert.Equal(malformed, console.Contains(
                 $"Error on desserializing file {Path.Combine(work, "ftpfile.xml")}.\nCheck the file format.\n"));
         }
 
@@ -142,7 +145,7 @@ namespace FTP.Sender.Tests
             return (console, summary.Skip(4).ToArray());
         }
 
-        private static string RunIn(string work, string xml, string trustedCertFile)
+        private static string RunIn(string work, string xml, string trustedCertFile, int exitCode = 0)
         {
             if (xml != null) File.WriteAllText(Path.Combine(work, "ftpfile.xml"), xml);
             var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "FTP.Sender"))
@@ -152,7 +155,7 @@ namespace FTP.Sender.Tests
             };
             start.Environment.Remove("SSL_CERT_FILE");
             if (trustedCertFile != null) start.Environment["SSL_CERT_FILE"] = trustedCertFile;
-            return Exec(start);
+            return Exec(start, exitCode);
         }
 
         private int Server(string home, string pem = null)
@@ -172,7 +175,7 @@ namespace FTP.Sender.Tests
             return Exec(start);
         }
 
-        private static string Exec(ProcessStartInfo start)
+        private static string Exec(ProcessStartInfo start, int exitCode = 0)
         {
             using var process = Process.Start(start);
             var output = process.StandardOutput.ReadToEndAsync();
@@ -181,7 +184,7 @@ namespace FTP.Sender.Tests
                 process.Kill(true);
                 Assert.Fail($"{start.FileName} did not finish: {output.Result}");
             }
-            Assert.True(process.ExitCode == 0, $"{start.FileName} exited {process.ExitCode}");
+            Assert.True(process.ExitCode == exitCode, $"{start.FileName} exited {process.ExitCode}");
             return output.Result;
         }
 
