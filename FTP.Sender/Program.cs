@@ -81,11 +81,11 @@ namespace FTP.Sender
                         XMLStreamReader.Close();
                     }
                 }
-                catch (Exception eExecption)
+                catch (Exception eException)
                 {
                     Console.WriteLine(string.Format("Error on desserializing file {0}.", pFile));
                     Console.WriteLine("Check the file format.");
-                    throw new Exception("Error on Loading Configuration.", eExecption);
+                    throw new Exception("Error on Loading Configuration.", eException);
                 }
               
             }
